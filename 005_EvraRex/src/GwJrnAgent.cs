@@ -535,6 +535,9 @@ namespace EvraRex
                     {
                         logger.info("Mail is processed before");
                         ArrayList bccList = myGwMsgProc.getBccList();
+                        // A copy without BCC recipients adds nothing to the journaled mail.
+                        if (bccList.Count == 0)
+                            return false;
                         string cachedMailPath;
                         if (bccList.Count > 0 && (cachedMailPath = myMailCache.getCachedMailPath(msgId)) != null)
                         {

@@ -149,6 +149,21 @@ namespace EvraRex
 			return DisplayName;
 		}
 
+		public string getCommonMessageId()
+		{
+			string CommonMessageId;
+			try
+			{
+				CommonMessageId = myMessage.CommonMessageID;
+			}
+			catch(Exception ex)
+			{
+				logger.error("Error getting common message ID", ex);
+				return "";
+			}
+			return CommonMessageId;
+		}
+
 		public string getCreationDate()
 		{
 			string retVal;
