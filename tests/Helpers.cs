@@ -49,7 +49,15 @@ namespace Tests
 			File.WriteAllText(Ini, text.ToString());
 		}
 
-		public static string Ini { get { return AppDomain.CurrentDomain.BaseDirectory + "GwJrn.ini"; } }
+		public static string Ini { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GwJrn.ini"); } }
+
+		/// <summary>
+		/// Changes one setting of the settings file, as the configuration program would.
+		/// </summary>
+		public void Set(string pKey, string pValue)
+		{
+			new EvraRex.IniFile(Ini).IniWriteValue("GroupWiseJournaling", pKey, pValue);
+		}
 
 		public string Log { get { return File.Exists(Dir + "GwJrn.log") ? File.ReadAllText(Dir + "GwJrn.log") : ""; } }
 
@@ -82,7 +90,7 @@ namespace Tests
 		/// </summary>
 		public int Run(string pProgram)
 		{
-			var info = new ProcessStartInfo("mono", "\"" + AppDomain.CurrentDomain.BaseDirectory + pProgram + "\"");
+			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pProgram) + "\"");
 			info.WorkingDirectory = Dir;
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;

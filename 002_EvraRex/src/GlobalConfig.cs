@@ -12,7 +12,7 @@ namespace EvraRex
 
 		private static string read(string pKey)
 		{
-			return new IniFile(AppDomain.CurrentDomain.BaseDirectory + "GwJrn.ini").IniReadValue(SECTION, pKey);
+			return new IniFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GwJrn.ini")).IniReadValue(SECTION, pKey);
 		}
 
 		private static bool isTrue(string pKey)
