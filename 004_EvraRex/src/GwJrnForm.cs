@@ -189,6 +189,9 @@ namespace EvraRex
 									lRestart = 1;
 									myAgent.Kill();
 									killProcess(GlobalConfig.getAgentProg());
+									// Dropped like a failed agent, so that the killed agent's exit
+									// code does not replace the restart.
+									myAgent = null;
 									break;
 								}
 							}
@@ -401,6 +404,9 @@ namespace EvraRex
 				myAgent.Kill();
 				killProcess(GlobalConfig.getAgentProg());
 			}
+			// The tray icon goes with the console, and is not left to a finalizer after the
+			// display connection has closed.
+			notifyIcon1.Visible = false;
 			FileInfo lFI = new FileInfo(Application.ExecutablePath);
 
 			Application.ExitThread();
