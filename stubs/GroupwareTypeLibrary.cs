@@ -105,17 +105,26 @@ namespace GroupwareTypeLibrary
 		}
 	}
 
-	public class QuickMessages
+	/// <summary>
+	/// A GroupWise collection: Item counts from 1.
+	/// </summary>
+	public class ItemCollection<T> : IEnumerable
 	{
 		private ArrayList myItems;
 
-		internal QuickMessages(ArrayList pItems)
+		internal ItemCollection(ArrayList pItems)
 		{
 			myItems = pItems;
 		}
 
 		public int Count { get { return myItems.Count; } }
-		public object Item(int pIndex) { return myItems[pIndex - 1]; }
+		public T Item(int pIndex) { return (T)myItems[pIndex - 1]; }
+		public IEnumerator GetEnumerator() { return myItems.GetEnumerator(); }
+	}
+
+	public class QuickMessages : ItemCollection<QuickMessage2>
+	{
+		internal QuickMessages(ArrayList pItems) : base(pItems) { }
 	}
 
 	/// <summary>
@@ -338,17 +347,9 @@ namespace GroupwareTypeLibrary
 		public AddressTargetTypeConstants TargetType { get; private set; }
 	}
 
-	public class Recipients
+	public class Recipients : ItemCollection<Recipient>
 	{
-		private ArrayList myItems;
-
-		internal Recipients(ArrayList pItems)
-		{
-			myItems = pItems;
-		}
-
-		public int Count { get { return myItems.Count; } }
-		public Recipient Item(int pIndex) { return (Recipient)myItems[pIndex - 1]; }
+		internal Recipients(ArrayList pItems) : base(pItems) { }
 	}
 
 	public interface DIGWAttachments
@@ -356,17 +357,9 @@ namespace GroupwareTypeLibrary
 		int Count { get; }
 	}
 
-	public class Attachments : DIGWAttachments
+	public class Attachments : ItemCollection<Attachment>, DIGWAttachments
 	{
-		private ArrayList myItems;
-
-		internal Attachments(ArrayList pItems)
-		{
-			myItems = pItems;
-		}
-
-		public int Count { get { return myItems.Count; } }
-		public Attachment Item(int pIndex) { return (Attachment)myItems[pIndex - 1]; }
+		internal Attachments(ArrayList pItems) : base(pItems) { }
 	}
 
 	/// <summary>
@@ -414,22 +407,21 @@ namespace GroupwareTypeLibrary
 			myPath = pPath;
 		}
 
-		public TrashEntries TrashEntries { get { return new TrashEntries(Account6.sortedItems(myPath)); } }
+		public TrashEntries TrashEntries
+		{
+			get
+			{
+				ArrayList entries = new ArrayList();
+				foreach (string file in Account6.sortedItems(myPath))
+					entries.Add(new TrashEntry(file));
+				return new TrashEntries(entries);
+			}
+		}
 	}
 
-	public class TrashEntries : IEnumerable
+	public class TrashEntries : ItemCollection<TrashEntry>
 	{
-		private ArrayList myItems = new ArrayList();
-
-		internal TrashEntries(string[] pFiles)
-		{
-			foreach (string file in pFiles)
-				myItems.Add(new TrashEntry(file));
-		}
-
-		public int Count { get { return myItems.Count; } }
-		public TrashEntry Item(int pIndex) { return (TrashEntry)myItems[pIndex - 1]; }
-		public IEnumerator GetEnumerator() { return myItems.GetEnumerator(); }
+		internal TrashEntries(ArrayList pItems) : base(pItems) { }
 	}
 
 	public class TrashEntry
