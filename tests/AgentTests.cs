@@ -66,11 +66,16 @@ namespace Tests
 				Assert.Equal(2, space.Run("GwJrnAgent.exe"));
 				Assert.Single(Directory.GetFiles(space.Dir + "unsent"));
 
+				space.AddItem("ann", "report-bcc", REPORT + "\nBcc: Cat Cole <cat>", REPORT_BODY, 0);
+				Assert.Equal(2, space.Run("GwJrnAgent.exe"));
+				Assert.Single(Directory.GetFiles(space.Dir + "unsent"));
+
 				using (SmtpSink sink = new SmtpSink())
 				{
 					Assert.Equal(0, space.Run("SendQueuedMails.exe"));
 					Assert.Equal("Report", sink.Mails.Single().Subject);
 					Assert.Equal("Bob Baker <bob@example.com>", sink.Mails[0].Headers["X-Gwa-To"]);
+					Assert.Equal("Cat Cole <cat@example.com>", sink.Mails[0].Headers["X-Gwa-BCC"]);
 				}
 				Assert.Empty(Directory.GetFiles(space.Dir + "unsent"));
 				Assert.Contains("Successfully sent 1 messages", space.Log);

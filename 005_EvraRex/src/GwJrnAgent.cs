@@ -237,14 +237,14 @@ namespace EvraRex
 
             System.IO.FileInfo fileInfo = new System.IO.FileInfo(pFile);
             //If the target already exists, we have to delete it first.
-            if (System.IO.File.Exists(GlobalConfig.getUnsentQueuePath() + "\\" + fileInfo.Name))
+            if (System.IO.File.Exists(GlobalConfig.getUnsentQueuePath() + fileInfo.Name))
             {
-                logger.info("Cannot move file from " + pFile + " to " + GlobalConfig.getUnsentQueuePath() + "\\" + fileInfo.Name + " (already exist)");
+                logger.info("Cannot move file from " + pFile + " to " + GlobalConfig.getUnsentQueuePath() + fileInfo.Name + " (already exist)");
             }
             else
             {
-                System.IO.File.Move(pFile, GlobalConfig.getUnsentQueuePath() + "\\" + fileInfo.Name);
-                logger.info("Moved file from " + pFile + " to " + GlobalConfig.getUnsentQueuePath() + "\\" + fileInfo.Name);
+                System.IO.File.Move(pFile, GlobalConfig.getUnsentQueuePath() + fileInfo.Name);
+                logger.info("Moved file from " + pFile + " to " + GlobalConfig.getUnsentQueuePath() + fileInfo.Name);
             }
         }
 
