@@ -10,11 +10,11 @@ namespace Tests
 	public class ConsoleTests
 	{
 		/// <summary>
-		/// Starts the journaling console as its start command does, under the test's X display.
+		/// Starts a WinForms program of bin/ as its start command does, under the test's X display.
 		/// </summary>
-		private static Process startConsole(Workspace pSpace)
+		private static Process start(Workspace pSpace, string pProgram)
 		{
-			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GwJrnForm.exe") + "\"");
+			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pProgram) + "\"");
 			info.WorkingDirectory = pSpace.Dir;
 			info.UseShellExecute = false;
 			info.EnvironmentVariables["GROUPWISE_DOMAIN"] = pSpace.Domain;
@@ -36,7 +36,7 @@ namespace Tests
 			{
 				space.MakeDomain("ann");
 				EvraRex.UserListLoader.updateUserList();
-				using (Process console = startConsole(space))
+				using (Process console = start(space, "GwJrnForm.exe"))
 				{
 					try
 					{
@@ -57,6 +57,30 @@ namespace Tests
 				}
 				using (SingleProgramInstance next = new SingleProgramInstance("x5k6yz"))
 					Assert.True(next.IsSingleInstance);
+			}
+		}
+
+		[Fact]
+		public void TestMailSettingSendsTheTestMailToTheJournalAddress()
+		{
+			using (Workspace space = new Workspace())
+			using (SmtpSink sink = new SmtpSink())
+			using (Process program = start(space, "TestMailSetting.exe"))
+			{
+				try
+				{
+					Assert.True(waitFor(() => { lock (sink.Mails) return sink.Mails.Count > 0; }, 60));
+					Assert.Single(sink.Mails);
+					Assert.Equal("MAIL FROM:<gwjournal@example.com>\nRCPT TO:<journal@example.com>\n", sink.Envelopes[0]);
+					Assert.Equal("Test", sink.Mails[0].Subject);
+					Assert.Equal("Test", sink.Mails[0].TextBody.Trim());
+				}
+				finally
+				{
+					if (!program.HasExited)
+						program.Kill();
+					program.WaitForExit();
+				}
 			}
 		}
 	}
