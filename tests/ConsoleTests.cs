@@ -9,18 +9,6 @@ namespace Tests
 {
 	public class ConsoleTests
 	{
-		/// <summary>
-		/// Starts a WinForms program of bin/ as its start command does, under the test's X display.
-		/// </summary>
-		private static Process start(Workspace pSpace, string pProgram)
-		{
-			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pProgram) + "\"");
-			info.WorkingDirectory = pSpace.Dir;
-			info.UseShellExecute = false;
-			info.EnvironmentVariables["GROUPWISE_DOMAIN"] = pSpace.Domain;
-			return Process.Start(info);
-		}
-
 		private static bool waitFor(Func<bool> pCondition, int pSeconds)
 		{
 			for (int i = 0; i < pSeconds * 4 && !pCondition(); i++)
@@ -36,7 +24,7 @@ namespace Tests
 			{
 				space.MakeDomain("ann");
 				EvraRex.UserListLoader.updateUserList();
-				using (Process console = start(space, "GwJrnForm.exe"))
+				using (Process console = space.Start("GwJrnForm.exe", false))
 				{
 					try
 					{
@@ -65,7 +53,7 @@ namespace Tests
 		{
 			using (Workspace space = new Workspace())
 			using (SmtpSink sink = new SmtpSink())
-			using (Process program = start(space, "TestMailSetting.exe"))
+			using (Process program = space.Start("TestMailSetting.exe", false))
 			{
 				try
 				{

@@ -86,16 +86,24 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Runs a program of bin/ under Mono in this folder and returns its exit code.
+		/// Starts a program of bin/ under Mono in this folder, as its start command does.
 		/// </summary>
-		public int Run(string pProgram)
+		public Process Start(string pProgram, bool pRedirectOutput)
 		{
 			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pProgram) + "\"");
 			info.WorkingDirectory = Dir;
 			info.UseShellExecute = false;
-			info.RedirectStandardOutput = true;
+			info.RedirectStandardOutput = pRedirectOutput;
 			info.EnvironmentVariables["GROUPWISE_DOMAIN"] = Domain;
-			using (Process process = Process.Start(info))
+			return Process.Start(info);
+		}
+
+		/// <summary>
+		/// Runs a program of bin/ under Mono in this folder and returns its exit code.
+		/// </summary>
+		public int Run(string pProgram)
+		{
+			using (Process process = Start(pProgram, true))
 			{
 				process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
