@@ -6,6 +6,8 @@ using System;
   {
     public class Serializer
     {  //FUNCTIONS FOR SERIALIZING AND DESERIALIZING ARBITRARY OBJECTS
+       private static Logger logger = new Logger("Serializer");
+
        static public object readFromSerializedFile (String pFile)
        {
           FileStream aFileStream = null;
@@ -38,8 +40,9 @@ using System;
              aFileStream = new FileStream(pFilename, FileMode.Create);
              pMemStream.WriteTo(aFileStream);
           }
-          catch
+          catch (Exception e)
           {
+             logger.error("Cannot write " + pFilename, e);
              pFilename = null;
           }
           finally

@@ -81,11 +81,14 @@ namespace EvraRex
 					return;
 				}
 				String subject = "PnC4Gw log file for " + DateTime.Now.ToString();
-				System.Net.Mail.MailMessage msg = new System.Net.Mail.MailMessage(sender, rcpt, subject, "");
-				System.Net.Mail.Attachment attach = new Attachment(GlobalConfig.getLogFile());
-				msg.Attachments.Add(attach);
-				System.Net.Mail.SmtpClient smtpServer = new System.Net.Mail.SmtpClient(smtp);
-				smtpServer.Send(msg);
+				// Disposing the mail closes the attached log file, which is deleted next.
+				using (System.Net.Mail.MailMessage msg = new System.Net.Mail.MailMessage(sender, rcpt, subject, ""))
+				{
+					System.Net.Mail.Attachment attach = new Attachment(GlobalConfig.getLogFile());
+					msg.Attachments.Add(attach);
+					System.Net.Mail.SmtpClient smtpServer = new System.Net.Mail.SmtpClient(smtp);
+					smtpServer.Send(msg);
+				}
 			}
 			catch (Exception e)
 			{
