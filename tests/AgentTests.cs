@@ -139,8 +139,8 @@ namespace Tests
 			{
 				UserList users = UserList.loadDefaultUserList();
 				new MailCache();
-				string cached = new MailSerializer(users).serializeMail(processor(space, "To: Bob <bob>"), "m@example.com");
-				GwMimeMessage copy = new GwMimeMessage(processor(space, "To: Bob <bob>\nBcc: Cat Cole <cat>"), users, new CustomMimeHeaders());
+				string cached = new MailSerializer(users).serializeMail(processor(space, "To: Bob <bob>\nBcc: Zed <zcat@example.com>"), "m@example.com");
+				GwMimeMessage copy = new GwMimeMessage(processor(space, "To: Bob <bob>\nBcc: \"Cole, Cat\" <cat>"), users, new CustomMimeHeaders());
 
 				GwMimeMessage mail = new GwMimeMessage(cached, users);
 				Assert.True(mail.merge(copy));
@@ -148,8 +148,26 @@ namespace Tests
 				mail.writeToEmlFile(cached);
 
 				MimeMessage written = MimeMessage.Load(cached);
-				Assert.Equal("Cat Cole <cat@example.com>", written.Headers["X-Gwa-BCC"]);
+				Assert.Equal("Zed <zcat@example.com>, \"Cole, Cat\" <cat@example.com>", written.Headers["X-Gwa-BCC"]);
+				Assert.Equal(2, InternetAddressList.Parse(written.Headers["X-Gwa-BCC"]).Count);
 				Assert.Equal("Bob <bob@example.com>", written.Headers["X-Gwa-To"]);
+			}
+		}
+
+		[Fact]
+		public void MessageRetrieverLoadsTheNextMailboxAfterCleanup()
+		{
+			using (Workspace space = makeMailboxes())
+			{
+				space.AddItem("bob", "trash/old", "Subject: Old\nMessage-ID: <old@example.com>", "Old", 10);
+				Environment.SetEnvironmentVariable("GROUPWISE_DOMAIN", space.Domain);
+				MessageRetriever retriever = new MessageRetriever();
+				retriever.loadMessagesFromUser("ann", DateTime.MinValue, true);
+				retriever.cleanup();
+				retriever.loadMessagesFromUser("bob", DateTime.MinValue, true);
+				Assert.True(retriever.hasMoreMessages());
+				Assert.Equal("report", retriever.getNextMessage().MessageID);
+				Assert.Single(retriever.getTrashMessages());
 			}
 		}
 

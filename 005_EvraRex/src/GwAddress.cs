@@ -10,9 +10,9 @@ namespace EvraRex
 		private static Logger logger = new Logger("GwAddress");
 
 		/// <summary>
-		/// "Name &lt;a@b&gt;" gives the display name "Name" and the email "a@b". Without both angle
-		/// brackets, or with '&gt;' before '&lt;', the whole line becomes the email and the display
-		/// name stays empty.
+		/// "Name &lt;a@b&gt;" and "\"Name\" &lt;a@b&gt;" give the display name "Name" and the email
+		/// "a@b". Without both angle brackets, or with '&gt;' before '&lt;', the whole line becomes
+		/// the email and the display name stays empty.
 		/// </summary>
 		public GwAddress(String pLine)
 		{
@@ -35,7 +35,7 @@ namespace EvraRex
 			// This is always true here, because a == -1 has already returned.
 			if (a > -1)
 			{
-				this.displayName = pLine.Substring(0, a).Trim();
+				this.displayName = pLine.Substring(0, a).Trim().Trim('"');
 				this.email = pLine.Substring(a+1, b-a-1).Trim();
 				return;
 			}

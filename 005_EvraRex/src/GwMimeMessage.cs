@@ -43,8 +43,8 @@ namespace EvraRex
             {
                 stream = new ADODB.Stream();
                 // The stream is opened empty, loaded from the file, then bound to the message
-                // through "_Stream". On any error the message stays empty and only a log entry
-                // records it.
+                // through "_Stream". An error is logged and thrown on, so that no caller goes on
+                // with an empty message.
                 stream.Open(System.Reflection.Missing.Value, ADODB.ConnectModeEnum.adModeUnknown, ADODB.StreamOpenOptionsEnum.adOpenStreamUnspecified, "", "");
                 stream.LoadFromFile(pUrl);
                 stream.Flush();
@@ -55,6 +55,7 @@ namespace EvraRex
             catch ( Exception e )
             {
                 logger.error("Error reading eml file from disk", e);
+                throw;
             }
 
         }
@@ -312,9 +313,10 @@ namespace EvraRex
             if (bcc == null || bcc.Length == 0)
                 return false;
 
-            char[] seps = { ',', ';' };
-            // Commas and semicolons are both accepted as separators between BCC entries.
-            String[] recps = bcc.Split(seps);
+            // Commas and semicolons are both accepted as separators between BCC entries, but not
+            // inside a quoted display name such as "Cole, Cat".
+            String seps = "[,;](?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)";
+            String[] recps = Regex.Split(bcc, seps);
             bool ret = false;
 
             if (recps != null && recps.Length > 0)
@@ -393,9 +395,9 @@ namespace EvraRex
                         pTmp = myUserList.convertToSmtpEmail(pTmp);
                     }
 
-                    // The address is escaped so its dots match literally, and it matches anywhere
-                    // in the header text, ignoring case.
-                    Regex r = new Regex(Regex.Escape(pTmp), RegexOptions.IgnoreCase);
+                    // The address is escaped so its dots match literally, and it matches only a
+                    // whole address in angle brackets, as createRcptLine writes it, ignoring case.
+                    Regex r = new Regex("<" + Regex.Escape(pTmp) + ">", RegexOptions.IgnoreCase);
                     if (r.IsMatch(email))
                     {
                         return false;
@@ -426,7 +428,10 @@ namespace EvraRex
                 pTmp = myUserList.convertToSmtpEmail(pEmail);
             }
 
-            // The display name is written unquoted here. A null name yields " <address>".
+            // A display name holding a separator, e.g. "Cole, Cat", is quoted so that it stays one
+            // address; others are written unquoted. A null name yields " <address>".
+            if (pDisplayName != null && pDisplayName.IndexOfAny(new char[] { ',', ';' }) >= 0)
+                pDisplayName = "\"" + pDisplayName + "\"";
             addrLine += pDisplayName + " <" + pTmp + ">";
 
             return addrLine;
@@ -470,7 +475,7 @@ namespace EvraRex
 
 						// Moving the temp file to a path ending in the display name makes CDO
 						// attach it under that name. If the move fails, the error is logged and
-						// that attachment is left out.
+						// that attachment is left out, its temp file deleted.
 						System.IO.File.Move(key, myatt);
 						myMsg.AddAttachment(myatt, string.Empty, string.Empty);
 						attachList.Add(myatt);
@@ -478,6 +483,7 @@ namespace EvraRex
 					catch (Exception e)
 					{
 						logger.error("Unable to move \"" + key + "\" to \"" + myatt + "\"", e);
+						deleteAttachment(key);
 					}
 				}
 			}

@@ -67,13 +67,16 @@ namespace EvraRex
 				initGwApp();
 				if(myGwApp == null)
 				{
-					// cleanup sets both lists to null, and initGwApp is where they are created
-					// again. If the retry fails, hasMoreMessages returns false because
+					// cleanup sets both lists to null, and they are created again only once a
+					// session is ready. If the retry fails, hasMoreMessages returns false because
 					// mySortedMessages is null.
 					this.cleanup();
 					return;
 				}
 			}
+			// cleanup between mailboxes drops both lists, so they are made again for this one.
+			if (mySortedMessages == null) mySortedMessages = new SortedList();
+			if (myTrashMessages == null) myTrashMessages = new ArrayList();
 
 			try
 			{
