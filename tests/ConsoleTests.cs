@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using SpecialServices;
 using Xunit;
 
@@ -45,6 +46,39 @@ namespace Tests
 				}
 				using (SingleProgramInstance next = new SingleProgramInstance("x5k6yz"))
 					Assert.True(next.IsSingleInstance);
+			}
+		}
+
+		[Fact]
+		public void TheConsoleAnswersWhileItWatchesTheAgentAndRestartsAnIdleOne()
+		{
+			using (Workspace space = new Workspace("TimingMethod=interval", "JournalInterval=1",
+				"MaxAgentIdleTime=10000000", "MaxRestartCount=1"))
+			{
+				space.Set("AgentProg", space.Dir + "idle-agent.sh");
+				File.WriteAllText(space.Dir + "idle-agent.sh", "#!/bin/sh\nexec sleep 60\n");
+				Process.Start("chmod", "+x " + space.Dir + "idle-agent.sh").WaitForExit();
+				// The console runs in this process, so that its thread can be asked to answer.
+				EvraRex.GwJrnForm form = null;
+				Thread screen = new Thread(() => { form = new EvraRex.GwJrnForm(); Application.Run(form); });
+				screen.SetApartmentState(ApartmentState.STA);
+				screen.Start();
+				try
+				{
+					Assert.True(waitFor(() => space.Log.Contains("Total Memory (Before Journaling)"), 30), space.Log);
+					Assert.True(form.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(3000));
+					Assert.True(waitFor(() => space.Log.Contains("Restarting journal agent (1)"), 30), space.Log);
+					Assert.Contains("Journal agent has been idle for 1 seconds", space.Log);
+				}
+				finally
+				{
+					// The run ends after its restart wait; its next one is a day away.
+					space.Set("TimingMethod", "schedule");
+					space.Set("JournalSchedule", DateTime.Now.AddHours(-1).ToString("HH:mm:ss"));
+					Assert.True(waitFor(() => space.Log.Contains("Total Memory (After GC)"), 90), space.Log);
+					form.Invoke(new Action(form.Close));
+					screen.Join();
+				}
 			}
 		}
 

@@ -79,7 +79,9 @@ namespace EvraRex
 			// journalTimer
 			// 
 			this.journalTimer.Interval = 300000;
-			this.journalTimer.SynchronizingObject = this;
+			// A journal run watches the agent for as long as it runs, so it is not handed to the
+			// form's thread, which must keep answering the tray menu.
+			this.journalTimer.SynchronizingObject = null;
 			this.journalTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.journalTimer_Elapsed);
 			this.notifyIcon1.ContextMenu = contextMenu1;
 			this.notifyIcon1.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIcon1.Icon")));
@@ -165,7 +167,9 @@ namespace EvraRex
 			// The agent is started again only after exit code 1, an idle kill or a failure. Any
 			// other exit code ends the run, and a maximum of zero or less never starts it.
 			while (lRestart == 1 && myRestartCount < GlobalConfig.getMaxRestartCount()) {
+				System.Diagnostics.Process lLastAgent = myAgent;
 				myAgent = System.Diagnostics.Process.Start(GlobalConfig.getAgentProg());
+				if (lLastAgent != null) lLastAgent.Dispose();
 				try {
 					long lLastUpdateTime = DateTime.Now.Ticks;
 					long lLastLogWriteTime = (File.Exists(GlobalConfig.getLogFile()) ? 
@@ -191,6 +195,7 @@ namespace EvraRex
 									killProcess(GlobalConfig.getAgentProg());
 									// Dropped like a failed agent, so that the killed agent's exit
 									// code does not replace the restart.
+									myAgent.Dispose();
 									myAgent = null;
 									break;
 								}
@@ -388,7 +393,8 @@ namespace EvraRex
 
 		#region Static Functions
 		public static void killProcess(String pProcessName) {
-			Process[] lProcesses = Process.GetProcessesByName(pProcessName);
+			// Processes are named without folder or extension, e.g. "GwJrnAgent" for GwJrnAgent.exe.
+			Process[] lProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(pProcessName));
 			for (int i = 0; i < lProcesses.Length; i ++) {
 				lProcesses[i].Kill();
 			}
@@ -400,7 +406,7 @@ namespace EvraRex
 			journalTimer.Enabled=false;
 			cleanLogTimer.Enabled=false;
 			// The agent is killed only while a journaling run is in progress.
-			if (isRunning && !myAgent.HasExited) {
+			if (isRunning && myAgent != null && !myAgent.HasExited) {
 				myAgent.Kill();
 				killProcess(GlobalConfig.getAgentProg());
 			}
