@@ -13,7 +13,7 @@ namespace GroupwareTypeLibrary
 {
 	public enum LoginConstants { MULTILOGIN_FAIL_IF_SAME_AGENT = 1 }
 	public enum PeekModeFlagConstants { PEEK_NORMAL = 0 }
-	public enum QuickMessagesCreationConstants { CREATION_TYME_AND_BEFORE = 1 }
+	public enum QuickMessagesCreationConstants { CREATION_TIME_AND_BEFORE = 1 }
 	public enum MessageBoxTypeConstants { MSGBOX_INCOMING, MSGBOX_OUTGOING, MSGBOX_DRAFT, MSGBOX_PERSONAL }
 	public enum AddressTargetTypeConstants { ADDRESS_TARGET_TO = 0, ADDRESS_TARGET_CC = 1, ADDRESS_TARGET_BCC = 2 }
 	public enum DIGWRecipient_TargetType { cdoTo = 0, cdoCC = 1, cdoBCC = 2 }

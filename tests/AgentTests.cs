@@ -92,7 +92,7 @@ namespace Tests
 			session.SetTrustedApplicationCredentials("GwJrn", "key");
 			Environment.SetEnvironmentVariable("GROUPWISE_DOMAIN", pSpace.Domain);
 			Account6 account = (Account6)session.MultiLogin(pUser, null, "", LoginConstants.MULTILOGIN_FAIL_IF_SAME_AGENT, null);
-			QuickMessages items = account.GetQuickMessagesCollectionExt(DateTime.MinValue, QuickMessagesCreationConstants.CREATION_TYME_AND_BEFORE, true);
+			QuickMessages items = account.GetQuickMessagesCollectionExt(DateTime.MinValue, QuickMessagesCreationConstants.CREATION_TIME_AND_BEFORE, true);
 			GroupwareTypeLibrary.Message msg = ((QuickMessage)items.Item(1)).Message;
 			File.Delete(file);
 			return msg;

@@ -225,17 +225,17 @@ using System;
           return RET_CODE_DOMAIN_PATH_NO_ACCESS;
         }
 
-        Domain list = myConnection.ConnectedDomain;
+        Domain domain = myConnection.ConnectedDomain;
 
-        if (list != null)
+        if (domain != null)
         {
-          myUserList.setDomain(list.Name);
+          myUserList.setDomain(domain.Name);
         }
 
-        if (list != null)
+        if (domain != null)
         {
           //The postoffices container.
-          PostOffices localPO = list.PostOffices;
+          PostOffices localPO = domain.PostOffices;
 
           //Create an iterator to step throught all postoffices in the domain
           PostOfficesIterator positerator = localPO.CreateIterator();

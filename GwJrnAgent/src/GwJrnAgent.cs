@@ -353,14 +353,15 @@ namespace EvraRex
 		{
 			int messageCount = 0;
 
-			bool bomitTrashMails = false;
+			bool loadAllTrash = false;
 
-			// Trash is included only for users not yet in the trash list. A user is added to that
-			// list once their trash held messages, so trash is read at most once per user.
+			// The whole trash is read only for users not yet in the trash list, and for the others
+			// only the trash items created since the last journal time. A user is added to that
+			// list once their trash held messages.
 			if (!myTrashUserList.contains(pUser.getLoginName()))
-				bomitTrashMails = true;
+				loadAllTrash = true;
 
-			myMessageRetriever.loadMessagesFromUser(pUser.getLoginName(), pUser.getLastJournalTime(), bomitTrashMails);
+			myMessageRetriever.loadMessagesFromUser(pUser.getLoginName(), pUser.getLastJournalTime(), loadAllTrash);
 
             GroupwareTypeLibrary.QuickMessage message;
 			DateTime maxLastRetentionDate = pUser.getLastJournalTime();
@@ -624,20 +625,20 @@ namespace EvraRex
 		static void Main(string[] args)
 		{
             logger.info("Agent started");
-			GwJrnAgent pigeon  = new GwJrnAgent();
+			GwJrnAgent agent = new GwJrnAgent();
 
             try
             {
-                if (!pigeon.doJournaling())
+                if (!agent.doJournaling())
                 {
                     logger.error("Agent ended unexpectedly");
-                    pigeon.cleanup();
+                    agent.cleanup();
                     Environment.Exit(1);
                 }
                 else
                 {
                     logger.info("Agent ended gracefully");
-                    pigeon.cleanup();
+                    agent.cleanup();
                     Environment.Exit(2);
                 }
             }
@@ -645,7 +646,7 @@ namespace EvraRex
             {
                 logger.error("Agent ended unexpectedly");
                 logger.error(e);
-                pigeon.cleanup();
+                agent.cleanup();
                 Environment.Exit(1);
             }
 		}

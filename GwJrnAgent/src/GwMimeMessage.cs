@@ -406,8 +406,8 @@ namespace EvraRex
             }
 
             // Imposto con il recipient, il campo appropriato dell'oggetto CDO Message
-			String upCase = myMimeHeaders.getRecipients()[index];
-			myMsg.Fields[upCase].Value = createRcptLine(pEmail, pDisplayName, (String)myMsg.Fields[upCase].Value);
+			String fieldName = myMimeHeaders.getRecipients()[index];
+			myMsg.Fields[fieldName].Value = createRcptLine(pEmail, pDisplayName, (String)myMsg.Fields[fieldName].Value);
 			myMsg.Fields.Update();
 			return true;
 		}

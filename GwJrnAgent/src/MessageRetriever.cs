@@ -57,7 +57,7 @@ namespace EvraRex
 			}
 		}
 
-		// Need to retrieve all emails created BEFORE "pTime"
+		// Retrieves the emails modified at or after "pTime"
 		public void loadMessagesFromUser(string pUsername, DateTime pTime, bool loadAllTrash)
 		{
 			myMessageCounter = 0;
@@ -102,8 +102,8 @@ namespace EvraRex
 			try
 			{
 				logger.info("Last Retention Date = " + myCurAcct.LastRetentionDate);
-				// Gets only messages created at or before pTime.
-				myMessages = myCurAcct.GetQuickMessagesCollectionExt(pTime, QuickMessagesCreationConstants.CREATION_TYME_AND_BEFORE, true);
+				// Gets the messages modified at or after pTime.
+				myMessages = myCurAcct.GetQuickMessagesCollectionExt(pTime, QuickMessagesCreationConstants.CREATION_TIME_AND_BEFORE, true);
 				
 				logger.info("Loaded " + pUsername + "'s mails (" + myMessages.Count + ")");
 				Console.Out.WriteLine("Loaded " + pUsername + "'s mails (" + myMessages.Count + ")");

@@ -312,7 +312,7 @@ namespace EvraRex
 			try {
                 
 				String lRcpt = GlobalConfig.getLogRcptValue();
-				String lSender = GlobalConfig.getLogSmtpValue();
+				String lSmtp = GlobalConfig.getLogSmtpValue();
 				String lFrom = GlobalConfig.getLogSenderValue();
                 String lSubj = "PnC4Gw log file for " + System.DateTime.Now.ToString();
                 // Nothing is sent without a recipient or an SMTP server. Send errors are logged,
@@ -321,14 +321,14 @@ namespace EvraRex
 					logger.error("No recipient specified for log files");
 					return;
 				}  
-				if (lSender == null || lSender.Length == 0) {
+				if (lSmtp == null || lSmtp.Length == 0) {
 					logger.error("No outgoing SMTP server specified for log files");
 					return;
 				}
 				MailMessage m = new MailMessage(lFrom, lRcpt, lSubj, "");
 				Attachment lAttachment = new Attachment(GlobalConfig.getLogFile());
 				m.Attachments.Add(lAttachment);
-				SmtpClient smtp = new SmtpClient(lSender);
+				SmtpClient smtp = new SmtpClient(lSmtp);
 				smtp.Send(m);
 			} catch (Exception e) {
 				logger.error("An unexpected error occurred", e);
