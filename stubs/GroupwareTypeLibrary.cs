@@ -352,12 +352,7 @@ namespace GroupwareTypeLibrary
 		internal Recipients(ArrayList pItems) : base(pItems) { }
 	}
 
-	public interface DIGWAttachments
-	{
-		int Count { get; }
-	}
-
-	public class Attachments : ItemCollection<Attachment>, DIGWAttachments
+	public class Attachments : ItemCollection<Attachment>
 	{
 		internal Attachments(ArrayList pItems) : base(pItems) { }
 	}

@@ -46,7 +46,7 @@ namespace EvraRex
     public string IniReadValue(string Section, string Key)
     {
       StringBuilder temp = new StringBuilder(255);
-      int ret = GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
+      GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
       return temp.ToString();
     }
   }

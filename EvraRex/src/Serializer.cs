@@ -19,8 +19,7 @@ using System;
              aFileStream = new FileStream(pFile, FileMode.Open);
              aBinReader = new BinaryReader(aFileStream);
              aMemStream = new MemoryStream(aBinReader.ReadBytes((int) aFileStream.Length));
-             object obj = deserializeBinary(aMemStream);
-             return obj;            
+             return deserializeBinary(aMemStream);
           }
           finally
           {
@@ -66,9 +65,7 @@ using System;
        {
           memStream.Position = 0;
           BinaryFormatter formatter = new BinaryFormatter();
-          
-          Object newobj = formatter.Deserialize(memStream);
-          return newobj;
+          return formatter.Deserialize(memStream);
        }
     }
   }

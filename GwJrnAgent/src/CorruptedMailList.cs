@@ -42,7 +42,7 @@ namespace EvraRex
                     string oldestID = (string)myQueue.Dequeue();
                     myCorruptedMails.Remove(oldestID);
                 }
-                logger.info("Dequeued " + MAX_QUEUE_SIZE / 10 + " items");
+                logger.info("Dequeued " + dequeueCount + " items");
             }
 
             myQueue.Enqueue(pMsgId);
@@ -73,8 +73,7 @@ namespace EvraRex
                 //nothing
             }
 
-            CorruptedMailList newMailList = new CorruptedMailList();
-            return newMailList;
+            return new CorruptedMailList();
         }
 
         public void serialize(string pFilename)

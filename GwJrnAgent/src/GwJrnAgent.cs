@@ -301,13 +301,13 @@ namespace EvraRex
             ADODB.Field myDateField = pMsg.Fields["urn:schemas:mailheader:Date"];
             if (myDateField != null && myDateField.Status == ADODB.FieldStatusEnum.adFieldOK)
             {
-                pMsg.Fields[myMimeHeaders.getDate()].Value = ((object)myDateField.Value).ToString();
+                pMsg.Fields[myMimeHeaders.getDate()].Value = myDateField.Value.ToString();
             }
 
             ADODB.Field myMsgIDField = pMsg.Fields["urn:schemas:mailheader:Message-ID"];
             if (myMsgIDField != null && myMsgIDField.Status == ADODB.FieldStatusEnum.adFieldOK)
             {
-                pMsg.Fields[myMimeHeaders.getMessageID()].Value = ((object)myMsgIDField.Value).ToString();
+                pMsg.Fields[myMimeHeaders.getMessageID()].Value = myMsgIDField.Value.ToString();
             }
             
             pMsg.Fields.Update();
@@ -376,8 +376,7 @@ namespace EvraRex
 				{
 					try
 					{
-						bool ret = processMessage(message);
-						if (ret)
+						if (processMessage(message))
 							messageCount++;
 
 						// The last journal time is persisted after each message, so a rerun
@@ -576,10 +575,8 @@ namespace EvraRex
                 }
 
                 //otherwise ingest the email
-                string mailPath = mySerializer.getFullMailPath(msgId);
-
                 logger.info("Serializing groupwise mail to disk");
-                mailPath = mySerializer.serializeMail(myGwMsgProc, msgId);
+                string mailPath = mySerializer.serializeMail(myGwMsgProc, msgId);
                 if (mailPath == null)
                     return false;
 

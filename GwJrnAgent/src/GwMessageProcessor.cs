@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 
 using GroupwareTypeLibrary;
-using Recipient = GroupwareTypeLibrary.Recipient;
 
 namespace EvraRex
 {
@@ -101,7 +100,7 @@ namespace EvraRex
 			Recipient rcpt = null;
 			try
 			{
-				rcpt = (Recipient) pRcpts.Item(pIndex);
+				rcpt = pRcpts.Item(pIndex);
 			}
 			catch(Exception ex)
 			{
@@ -121,7 +120,7 @@ namespace EvraRex
 				// On any error this returns "" instead of throwing, and the same holds for the
 				// getters below. An empty result can mean either a failure or a value that really
 				// is empty.
-				SenderEmail = ((Address)(myMessage.Sender)).EMailAddress;
+				SenderEmail = myMessage.Sender.EMailAddress;
 			}
 			catch(Exception ex)
 			{
@@ -138,7 +137,7 @@ namespace EvraRex
 
 			try
 			{
-				DisplayName = ((Address)(myMessage.Sender)).DisplayName;
+				DisplayName = myMessage.Sender.DisplayName;
 			}
 			catch(Exception ex)
 			{

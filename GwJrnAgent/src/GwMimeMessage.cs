@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using EvraRex;
 using GroupwareTypeLibrary;
 using System.Text.RegularExpressions;
 using System.IO;
@@ -166,7 +165,7 @@ namespace EvraRex
 			// Imposto gli allegati
 			AttachmentList = new SortedList(); 
 			GroupwareTypeLibrary.Attachments atts = gwmsgproc.getAttachments();
-			if (atts != null && ((DIGWAttachments)atts).Count > 0)
+			if (atts != null && atts.Count > 0)
 			{
 				for (int i = 1; i <= atts.Count; i++)
 				{
@@ -201,7 +200,6 @@ namespace EvraRex
                         if (fname == null || fname.Length == 0)
                             fname = "ATT" + atCounter;
 
-						AttachmentTypeConstants atType = att.ObjType;
                         // gestione mail embedded
                         if (att.ObjType == AttachmentTypeConstants.attachTypeMsg)
                         {
@@ -496,7 +494,7 @@ namespace EvraRex
 				myMsg.MimeFormatted = true;
 				
 				// Leggo lo stream
-				myMsgStream = (ADODB.Stream)myMsg.GetStream();
+				myMsgStream = myMsg.GetStream();
 				
 				// Provo a salvare il file e se non ci riesco lo traccio a log
                 if (!fname.EndsWith(".eml"))

@@ -41,7 +41,7 @@ namespace EvraRex
                     string oldestID = (string)myQueue.Dequeue();
                     myProcessedMails.Remove(oldestID);
                 }
-                logger.info("Dequeued " + MAX_QUEUE_SIZE / 10 + " items");
+                logger.info("Dequeued " + dequeueCount + " items");
             }
 
             myQueue.Enqueue(pMsgId);
@@ -71,8 +71,7 @@ namespace EvraRex
                 //nothing
             }
 
-            JournaledMailList newMailList = new JournaledMailList();
-            return newMailList;
+            return new JournaledMailList();
         }
 
         public void serialize(string pFilename)

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 
-using CDOGW = GroupwareTypeLibrary;
-
 namespace EvraRex
 {
     /// <summary>

@@ -114,7 +114,7 @@ namespace EvraRex
 					QuickMessage2 msg = null;
 					try
 					{
-						msg = (QuickMessage2)myMessages.Item(i);
+						msg = myMessages.Item(i);
 						try
 						{
 							// The key is the modified-date ticks plus the message ID. The list
@@ -145,7 +145,6 @@ namespace EvraRex
 			TrashEntries trashEntries = myCurAcct.Trash.TrashEntries;
 			if(trashEntries != null)
 			{
-				IEnumerator tEnum = trashEntries.GetEnumerator();
 				int count = trashEntries.Count;
 				// Walks the 1-based collection from Count down to 1, so each step reads
 				// Item(count).

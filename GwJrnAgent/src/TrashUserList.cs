@@ -47,8 +47,7 @@ namespace EvraRex
                 //nothing
             }
 
-            TrashUserList newUserList = new TrashUserList();
-            return newUserList;
+            return new TrashUserList();
         }
 
         public void serialize()

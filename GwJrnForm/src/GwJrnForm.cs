@@ -301,7 +301,7 @@ namespace EvraRex
 		private void cleanLogTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
 			cleanLogTimer.Enabled=false; 
-			LogCleaner lCleaner = new LogCleaner();
+			new LogCleaner();
 			// The first firing is at midnight. After that it fires every 24 h (86400000 ms).
 			cleanLogTimer.Interval = daily_interval ; 
 			cleanLogTimer.Enabled=true;

@@ -19,8 +19,7 @@ namespace EvraRex
 		
 		private void cleanLog()
 		{
-			bool isLogForwardingEnabled = GlobalConfig.isForwardLog();
-			if (isLogForwardingEnabled) 
+			if (GlobalConfig.isForwardLog()) 
 			{
 				// Mailing happens before Logger.cleanLogFiles so the current log file is still
 				// present when it is attached.
@@ -30,26 +29,26 @@ namespace EvraRex
 			int retCode = UserListLoader.updateUserList();
 			switch (retCode)
 			{
-				case -1 :
+				case UserListLoader.RET_CODE_DOMAIN_PATH_NOT_DEFINED :
 					logger.info("Domain path is not defined.  Please run the\r\nconfig program and setup the domain path.");
 					break;
-				case -2 :
+				case UserListLoader.RET_CODE_DOMAIN_PATH_NOT_EXIST :
 					logger.info("Domain path does not exist.");
 					break;
-				case -3 :
+				case UserListLoader.RET_CODE_DOMAIN_PATH_NO_ACCESS :
 					logger.info("Cannot access the domain path. Please make sure that\r\nyou are logged in with administrative rights.");
 					break;
-				case -4 :
+				case UserListLoader.RET_CODE_POSTOFFICE_ERROR :
 					logger.info("Post office error.");
 					break;
-				case 1:
+				case UserListLoader.RET_CODE_UPDATED :
 					logger.info("User list is updated successfully.");
 					break;
-				case 0 :
+				case UserListLoader.RET_CODE_NO_CHANGES :
 					logger.info("No changes found in user list.");
 					break;
-				// Any code outside -4 to 1 lands here, so new return codes from updateUserList
-				// need their own case.
+				// Any other code lands here, so new return codes from updateUserList need their
+				// own case.
 				default : 
 					logger.info("Unknown error.");
 					break;

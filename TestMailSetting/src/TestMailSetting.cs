@@ -38,12 +38,12 @@ namespace TestMailSetting
             //--------  local variable --------------
             
             CDO.Message Msg = new CDO.Message(); // new instance of message
-           Msg.Subject = "Test";
-          Msg.TextBody = "Test";
+            Msg.Subject = "Test";
+            Msg.TextBody = "Test";
             EvraRex.Mailer Mailer = new EvraRex.Mailer();
             // Sender and recipient come from the journal settings and are passed in here rather
             // than set on the message, which carries only subject and body.
-            if ( Mailer.sendmail( EvraRex.GlobalConfig.getJrnFromAddress(),EvraRex.GlobalConfig.getJournalAddressValue(), Msg) == true)
+            if ( Mailer.sendmail( EvraRex.GlobalConfig.getJrnFromAddress(),EvraRex.GlobalConfig.getJournalAddressValue(), Msg))
             {
                 MessageBox.Show("Sent test mail to "+EvraRex.GlobalConfig.getJournalAddressValue()+" via "+EvraRex.GlobalConfig.getSmtpHostValue());
             }
